@@ -14,7 +14,7 @@ namespace ConsoleApplication1
         // How to use this module:
         // Call the Main method in the Module1 class as a proof of concept
 
-        static string endpoint = "https://www.bikereg.com/api/director/";
+        static string endpoint = Environment.GetEnvironmentVariable("BIKEREG_ENDPOINT") ?? "https://www.bikereg.com/api/director/";
 
         [STAThread]
         public static void Main()
@@ -27,7 +27,11 @@ namespace ConsoleApplication1
             // Get a list of the races that you have created
             var races = ListEvents(token);
             var categories = GetCategories(token, races[0]);
-            GetEntries(token, races[0]);
+            var entries = GetEntries(token, races[0]);
+            Console.WriteLine("Events: " + string.Join(", ", races));
+            Console.WriteLine("Categories: " + string.Join(", ", categories));
+            foreach (var entry in entries)
+                Console.WriteLine(entry.ToString(Formatting.None));
         }
 
        static List<JToken> GetEntries(string token, int eventID)
