@@ -26,6 +26,7 @@ namespace ConsoleApplication1
 
             // Get a list of the races that you have created
             var races = ListEvents(token);
+            if (races.Count == 0) { Console.WriteLine("Events: none"); return; }
             var categories = GetCategories(token, races[0]);
             var entries = GetEntries(token, races[0]);
             Console.WriteLine("Events: " + string.Join(", ", races));
@@ -116,8 +117,8 @@ namespace ConsoleApplication1
 
         static T GetRespBody<T>(HttpWebRequest req, string responseBodyName)
         {
-            var response = (HttpWebResponse)req.GetResponse();
-            StreamReader reader = new StreamReader(response.GetResponseStream());
+            using var response = (HttpWebResponse)req.GetResponse();
+            using StreamReader reader = new StreamReader(response.GetResponseStream());
             string responseString = reader.ReadToEnd();
             JObject responseJson = (JObject)JsonConvert.DeserializeObject(responseString);
             return JsonConvert.DeserializeObject<T>(responseJson.Value<string>(responseBodyName));

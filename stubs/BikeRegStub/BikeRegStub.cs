@@ -1,5 +1,5 @@
 // Stand-in for the BikeReg director API: a loopback server for the four calls Module1 makes,
-// answered from a data file of promoters, their events, categories and entries.
+// answered from a data file (read anew for each call) of promoters, their events, categories and entries.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -23,7 +23,6 @@ namespace BikeRegStub
 
         public static void Start(string prefix, string dataFile)
         {
-            var promoters = JArray.Parse(File.ReadAllText(dataFile));
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
@@ -33,7 +32,7 @@ namespace BikeRegStub
                 {
                     var context = listener.GetContext();
                     var body = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
-                    var (status, answer) = Answer(context.Request.Url.Segments.Last(), body, promoters);
+                    var (status, answer) = Answer(context.Request.Url.Segments.Last(), body, JArray.Parse(File.ReadAllText(dataFile)));
                     context.Response.StatusCode = status;
                     if (answer != null)
                     {

@@ -13,29 +13,48 @@ namespace ConsoleApplication1.Tests
         [Fact]
         public void MainListsThePromotersEventsCategoriesAndRecentEntries()
         {
-            var dataFile = Path.GetTempFileName();
-            File.WriteAllText(dataFile, @"[
+            Assert.Equal(new[] {
+                "Events: 7, 8",
+                "Categories: Cat 3, Masters",
+                "{\"Name\":\"Ann\",\"RegisteredDaysAgo\":1}",
+                "{\"Name\":\"Bob\",\"RegisteredDaysAgo\":29}" }, RunMain(@"[
                 { 'username': 'myuser', 'password': 'mypass', 'events': [
                     { 'EventID': 7, 'EventName': 'Crit', 'categories': [ { 'CategoryName': 'Cat 3' }, { 'CategoryName': 'Masters' } ], 'entries': [
                         { 'Name': 'Ann', 'RegisteredDaysAgo': 1 }, { 'Name': 'Bob', 'RegisteredDaysAgo': 29 }, { 'Name': 'Cy', 'RegisteredDaysAgo': 40 } ] },
                     { 'EventID': 8, 'EventName': 'Hill', 'categories': [], 'entries': [] } ] },
-                { 'username': 'other', 'password': 'mypass', 'events': [ { 'EventID': 9, 'EventName': 'Road', 'categories': [], 'entries': [] } ] } ]");
+                { 'username': 'other', 'password': 'mypass', 'events': [ { 'EventID': 9, 'EventName': 'Road', 'categories': [], 'entries': [] } ] } ]"));
+        }
+
+        [Fact]
+        public void MainSaysSoWhenThePromoterHasNoEvents()
+        {
+            Assert.Equal(new[] { "Events: none" }, RunMain("[ { 'username': 'myuser', 'password': 'mypass', 'events': [] } ]"));
+        }
+
+        // Module1 reads its endpoint once, so the tests share one stand-in and rewrite its data file.
+        static readonly string dataFile = StartDirectorApi();
+
+        static string StartDirectorApi()
+        {
+            var dataFile = Path.GetTempFileName();
             var freePort = new TcpListener(IPAddress.Loopback, 0);
             freePort.Start();
             var prefix = $"http://127.0.0.1:{((IPEndPoint)freePort.LocalEndpoint).Port}/api/director/";
             freePort.Stop();
             DirectorApi.Start(prefix, dataFile);
             Environment.SetEnvironmentVariable("BIKEREG_ENDPOINT", prefix);
+            return dataFile;
+        }
+
+        static string[] RunMain(string data)
+        {
+            File.WriteAllText(dataFile, data);
             var output = new StringWriter();
             Console.SetOut(output);
 
             Module1.Main();
 
-            Assert.Equal(new[] {
-                "Events: 7, 8",
-                "Categories: Cat 3, Masters",
-                "{\"Name\":\"Ann\",\"RegisteredDaysAgo\":1}",
-                "{\"Name\":\"Bob\",\"RegisteredDaysAgo\":29}" }, output.ToString().Split(Environment.NewLine).Where(line => line != ""));
+            return output.ToString().Split(Environment.NewLine).Where(line => line != "").ToArray();
         }
     }
 }
