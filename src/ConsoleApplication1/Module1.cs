@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.VisualBasic;
 
 namespace ConsoleApplication1
@@ -93,9 +92,9 @@ namespace ConsoleApplication1
             return response["authToken"].Value<string>();
         }
 
-        static HttpWebRequest CreateRequest(object url)
+        static HttpWebRequest CreateRequest(string url)
         {
-            var request = (HttpWebRequest)NewLateBinding.LateGet(null, typeof(WebRequest), "CreateHttp", new object[] { url }, null, null, null);
+            var request = WebRequest.CreateHttp(url);
             request.Method = "POST";
             request.ContentType = "application/json";
             return request;
