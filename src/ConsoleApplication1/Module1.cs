@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using Microsoft.VisualBasic;
 
 namespace ConsoleApplication1
 {
@@ -40,7 +39,7 @@ namespace ConsoleApplication1
             HttpWebRequest request = WebRequest.CreateHttp(url);
             request.Method = "POST";
             request.ContentType = "application/json";
-            Dictionary<string, object> @params = new Dictionary<string, object>{ { "token", token }, { "eventID", eventID }, { "startDate", DateAndTime.Now - TimeSpan.FromDays(30) }, { "endDate", DateAndTime.Now} };
+            Dictionary<string, object> @params = new Dictionary<string, object>{ { "token", token }, { "eventID", eventID }, { "startDate", DateTime.Now - TimeSpan.FromDays(30) }, { "endDate", DateTime.Now} };
             EncodePostParams(request, @params);
             var entries = GetRespBody<JArray>(request, "GetEventEntriesResult");
             var entriesList = new List<JToken>();
